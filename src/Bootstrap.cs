@@ -6,7 +6,7 @@ using System.IO.Compression;
 using System.Windows.Forms;
 
 class Bootstrap : Form {
-    const string SERVER = "https://launcher-downloads.example";
+    static readonly string SERVER = Environment.GetEnvironmentVariable("BOOTSTRAP_SERVER") ?? "https://launcher-downloads.example";
     const string VERSION = "24";
     static string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TORMENIX");
     static string LatestVersion = null;
@@ -14,7 +14,7 @@ class Bootstrap : Form {
 
     [STAThread]
     static void Main() {
-        string verUrl = "https://launcher-downloads.example/version.txt";
+        string verUrl = SERVER + "/version.txt";
         string serverVer = null;
         try {
             var wc = new WebClient();
