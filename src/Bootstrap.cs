@@ -20,8 +20,7 @@ class Bootstrap : Form {
             var wc = new WebClient();
             wc.Proxy = null;
             wc.DownloadStringCompleted += (s, e) => { if (e.Error == null && e.Result != null) serverVer = e.Result.Trim(); };
-            var t = wc.DownloadStringTaskAsync(verUrl);
-            t.Wait(5000);
+            wc.DownloadStringTaskAsync(verUrl).Wait(5000);
         } catch { }
 
         string localVer = null;
