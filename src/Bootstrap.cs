@@ -101,9 +101,9 @@ class Bootstrap : Form {
 
     static void Launch() {
         try {
-            string jdkHome = Path.Combine(Root, "launcher", "TormenixLauncher");
-            string javaw = Path.Combine(jdkHome, "runtime", "bin", "javaw.exe");
-            string jar = Path.Combine(jdkHome, "app", "tormenix-launcher.jar");
+            string instDir = Path.Combine(Root, "launcher", "TormenixLauncher");
+            string javaw = Path.Combine(instDir, "runtime", "bin", "javaw.exe");
+            string jar = Path.Combine(instDir, "app", "tormenix-launcher.jar");
             if (!File.Exists(javaw) || !File.Exists(jar)) {
                 MessageBox.Show("运行环境不完整（" + javaw + "），请删除 " + Root + " 后重新运行本程序", "TORMENIX");
                 return;
@@ -111,7 +111,7 @@ class Bootstrap : Form {
             Process.Start(new ProcessStartInfo {
                 FileName = javaw,
                 Arguments = "--add-modules javafx.controls,javafx.graphics,javafx.base -cp \"" + jar + "\" TormenixLauncher",
-                WorkingDirectory = jdkHome, UseShellExecute = false
+                WorkingDirectory = instDir, UseShellExecute = false
             });
         } catch (Exception ex) { MessageBox.Show("启动失败: " + ex.Message, "TORMENIX"); }
     }
